@@ -1,0 +1,9 @@
+namespace Lorsanex.LanGame
+{
+    public enum HostEvent : int
+    {
+        Connect,
+        Disconnect,
+        Accept
+    }
+}

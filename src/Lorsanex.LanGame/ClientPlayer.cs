@@ -1,0 +1,6 @@
+namespace Lorsanex.LanGame
+{
+    public class ClientPlayer : Player
+    {
+    }
+}
