@@ -160,6 +160,8 @@ namespace Lorsanex.LanGame
                     {
                         var t = (HostPlayer)p;
                         SendPlayerEnter(player, t);
+                        if (t.Client != null)
+                            SendPlayerEnter(t, player);
                     }
                     room.AddPlayer(player);
                     break;
@@ -172,8 +174,10 @@ namespace Lorsanex.LanGame
                     foreach (var p in player.Room.Players)
                     {
                         var t = (HostPlayer)p;
-                        SendPlayerLeave(t, player);
+                        if (t.Client != null)
+                            SendPlayerLeave(t, player);
                     }
+                    player.Room = null;
                     break;
             }
         }

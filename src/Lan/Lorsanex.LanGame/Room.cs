@@ -13,6 +13,7 @@ namespace Lorsanex.LanGame
         public Room()
         {
             PlayerList = new List<Player>();
+            _Players = new Player[0];
             ID = Guid.NewGuid();
         }
 
