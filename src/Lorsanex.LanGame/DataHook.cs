@@ -35,7 +35,7 @@ namespace Lorsanex.LanGame
                 }
                 if (value != null)
                 {
-                    var hosts = Dns.Resolve(Dns.GetHostName()).AddressList;
+                    var hosts = Dns.Resolve(Dns.GetHostName()).AddressList.Where(h => h.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToArray();
                     HostValues = hosts.Select(h => h.Address).ToList();
                     Sniffers = new Sniffer[hosts.Length];
                     for (int i = 0; i < hosts.Length; i++)
