@@ -5,7 +5,7 @@ using System.Threading;
 namespace Lorsanex.Net.Sockets
 {
     /// <summary>
-    /// TCP消息帧：每条消息前加4字节长度，一次发送对应一次接收。
+    /// TCP消息帧：每条消息前加4字节长度，一次发送对应一次接收。发送失败则关闭连接。
     /// </summary>
     internal static class TCPFrame
     {
@@ -14,8 +14,15 @@ namespace Lorsanex.Net.Sockets
             byte[] buf = new byte[data.Length + 4];
             BitConverter.GetBytes(data.Length).CopyTo(buf, 0);
             data.CopyTo(buf, 4);
-            lock (socket)
-                socket.Send(buf);
+            try
+            {
+                lock (socket)
+                    socket.Send(buf);
+            }
+            catch
+            {
+                Close(socket);
+            }
         }
 
         /// <summary>
