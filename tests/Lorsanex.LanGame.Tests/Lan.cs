@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -18,7 +19,7 @@ namespace Lorsanex.LanGame.Tests
 
         public static void Run(string name, Action action)
         {
-            Exception error = null;
+            ExceptionDispatchInfo error = null;
             Thread thread = new Thread(() =>
             {
                 try
@@ -30,13 +31,13 @@ namespace Lorsanex.LanGame.Tests
                 }
                 catch (Exception e)
                 {
-                    error = e;
+                    error = ExceptionDispatchInfo.Capture(e);
                 }
             });
             thread.Start();
             thread.Join();
             if (error != null)
-                throw new AggregateException(error);
+                error.Throw();
         }
 
         /// <summary>
