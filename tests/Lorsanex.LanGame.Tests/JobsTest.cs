@@ -13,7 +13,6 @@ namespace Lorsanex.LanGame.Tests
     /// </summary>
     public class JobsTest : IDisposable
     {
-        private static readonly IPAddress A = IPAddress.Parse("10.77.1.2"), B = IPAddress.Parse("10.77.2.2");
         private Host Host = new Host();
         private Room One = new Room { Name = "一号" }, Two = new Room { Name = "二号" };
         private List<string> Events = new List<string>();
@@ -121,6 +120,7 @@ namespace Lorsanex.LanGame.Tests
         {
             Assert.Throws<InvalidOperationException>(() => new Client().Disconnect());
             Client a = Join("a");
+            Expect("host accept 10.77.1.2 连接成功");
             lock (Events)
                 Assert.InRange(Events.IndexOf("host connect 10.77.1.2"), 0, Events.IndexOf("host accept 10.77.1.2 连接成功"));
             Assert.Throws<InvalidOperationException>(() => Connect(a, "a"));
@@ -166,6 +166,8 @@ namespace Lorsanex.LanGame.Tests
         [Fact]
         public void MembersTestEachOtherAndUnansweredTestTimesOut()
         {
+            HostPlayer silent = new HostPlayer(new IPEndPoint(IPAddress.Parse("10.77.1.2"), 6790), IPAddress.Parse("10.77.1.2"));
+            Host.TestConnection(silent);
             Client a, b;
             EnterBoth(out a, out b);
             foreach (var player in a.CurrentRoom.Players.Concat(b.CurrentRoom.Players))
@@ -173,9 +175,6 @@ namespace Lorsanex.LanGame.Tests
                 Assert.True(Lan.Wait(() => player.Status == "连接成功"), player.GameIP + " " + player.Status);
                 Assert.EndsWith("ms", player.Ping);
             }
-
-            HostPlayer silent = new HostPlayer(new IPEndPoint(IPAddress.Parse("10.77.1.3"), 6790), IPAddress.Parse("10.77.1.3"));
-            Host.TestConnection(silent);
             Assert.True(Lan.Wait(() => silent.Status == "连接超时", 7000));
             Assert.Equal("-", silent.Ping);
         }
@@ -185,7 +184,7 @@ namespace Lorsanex.LanGame.Tests
         {
             Client a, b;
             EnterBoth(out a, out b);
-            Assert.True(Host.KickPlayer(One.Players.OfType<HostPlayer>().Single(p => B.Equals(p.GameIP))));
+            Assert.True(Host.KickPlayer(One.Players.OfType<HostPlayer>().Single(p => p.GameIP.ToString() == "10.77.2.2")));
             Expect("b drop");
             Expect("host disconnect 10.77.2.2");
             Expect("a leave 10.77.2.2");
