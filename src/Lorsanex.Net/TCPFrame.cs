@@ -5,10 +5,12 @@ using System.Threading;
 namespace Lorsanex.Net.Sockets
 {
     /// <summary>
-    /// TCP消息帧：每条消息前加4字节长度，一次发送对应一次接收。发送失败则关闭连接。
+    /// TCP消息帧：每条消息前加4字节长度，一次发送对应一次接收。发送失败或收到的长度超过MaxLength则关闭连接。
     /// </summary>
     internal static class TCPFrame
     {
+        public const int MaxLength = 0x100000;
+
         public static void Send(Socket socket, byte[] data)
         {
             byte[] buf = new byte[data.Length + 4];
@@ -53,6 +55,8 @@ namespace Lorsanex.Net.Sockets
 
         private static byte[] Read(Socket socket, int length)
         {
+            if (length > MaxLength)
+                return null;
             byte[] buf = new byte[length];
             for (int index = 0; index < length; )
             {

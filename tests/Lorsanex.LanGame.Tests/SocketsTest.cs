@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using Lorsanex.Net.Sockets;
 using Xunit;
 
@@ -46,6 +48,29 @@ namespace Lorsanex.LanGame.Tests
             {
                 listener.Stop();
                 client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void AHeaderAnnouncingAnOversizedMessageClosesTheConnection()
+        {
+            TCPListener listener = new TCPListener();
+            listener.Port = 6790;
+            bool ended = false;
+            listener.DisconnectCompleted += (s, e) => ended = true;
+            listener.Start();
+            try
+            {
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    socket.Connect(IPAddress.Loopback, 6790);
+                    socket.Send(BitConverter.GetBytes(0x40000000));
+                    Assert.True(Lan.Wait(() => ended));
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }
