@@ -115,8 +115,7 @@ namespace Lorsanex.LanGame
         private void OnReceive(object sender, TCPListenerEventArgs e)
         {
             HostPlayer player = (HostPlayer)e.Client["player"];
-            byte c = e.Data[0];
-            switch (c)
+            switch (e.Data[0])
             {
                 case 0x00: //客户端提供地址
                     if (e.DataLength != 5)
